@@ -20,7 +20,8 @@ public sealed class LorrovexRamPersistenceEvaluationJob : IJob
         cancellationToken.ThrowIfCancellationRequested();
 
         // If the context has no sink under this key, the tick is dropped without an error.
-        if (context.Scheduler.Context[SchedulerContextSinkKey] is ILorrovexRamPersistenceEvaluationSink sink)
+        if (context.Scheduler.Context.TryGetValue(SchedulerContextSinkKey, out var value)
+            && value is ILorrovexRamPersistenceEvaluationSink sink)
         {
             // FireTimeUtc is the actual fire time, which can be later than the scheduled time
             // after a misfire.
