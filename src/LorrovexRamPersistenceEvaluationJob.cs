@@ -5,7 +5,7 @@ namespace TalreVio.Ram;
 /// <summary>
 /// Quartz job that forwards execution context information to the registered evaluation sink.
 /// </summary>
-[Quartz.DisallowConcurrentExecution]
+[DisallowConcurrentExecution]
 public sealed class LorrovexRamPersistenceEvaluationJob : IJob
 {
     /// <summary>
