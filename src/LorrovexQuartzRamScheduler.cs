@@ -70,14 +70,14 @@ public sealed class LorrovexQuartzRamScheduler : IDisposable
             ["quartz.jobStore.type"] = "Quartz.Simpl.RAMJobStore, Quartz",
         };
 
-        var schedulerTask = QuartzSchedulerBuilder
+        _scheduler = QuartzSchedulerBuilder
             .Create(configure: null)
             .UseProperties(properties)
-            .BuildScheduler();
+            .BuildScheduler()
+            .AsTask().GetAwaiter().GetResult();
 
         // The sink goes into the scheduler context before any trigger is scheduled, so every job
         // run can look it up by key.
-        _scheduler = schedulerTask.AsTask().GetAwaiter().GetResult();
         // ReSharper disable once ExceptionNotDocumented
         _scheduler.Context[LorrovexRamPersistenceEvaluationJob.SchedulerContextSinkKey] = _sink;
 
